@@ -33,8 +33,8 @@ namespace LanveVan
 
         private const string CrzAlphabet = "23456789ABCDEFGHJKLMNPQRSTUVWXYZ";
 
-        public const string WorkerBaseUrl = "https://license-worker.example";
-        public const string OfficialSiteUrl = "https://product-site.example";
+        public static readonly string WorkerBaseUrl = System.Configuration.ConfigurationManager.AppSettings["WorkerBaseUrl"] ?? "https://license-worker.example";
+        public static readonly string OfficialSiteUrl = System.Configuration.ConfigurationManager.AppSettings["OfficialSiteUrl"] ?? "https://product-site.example";
         public const string OfficialInstallUrl = "https://product-site.example/#pricing";
         public const string OfficialPricingUrl = "https://product-site.example/#pricing";
         public const string OfficialActivateUrl = "https://product-site.example/activate.html";
