@@ -707,10 +707,6 @@ namespace LanveVan
             blockReason = "";
             EntitlementMode mode = GetCurrentMode();
 
-            if (mode == EntitlementMode.Trial)
-            {
-                return true;
-            }
             if (mode == EntitlementMode.Ultra)
             {
                 return true;
