@@ -114,18 +114,7 @@ namespace LanveVan.Tests
                 Assert.All(cards, c => Assert.Matches(@"[\u4e00-\u9fff]", c.Controls[0].Text));
                 Assert.Equal(I18n.T("legal_win_title"), form.Text);
 
-                Panel footer = Harness.Get<Panel>(form, "footerPanel");
-                int highlight = 0;
-                using (var bmp = new Bitmap(footer.Width, footer.Height))
-                {
-                    footer.DrawToBitmap(bmp, new Rectangle(0, 0, footer.Width, footer.Height));
-                    for (int x = 0; x < bmp.Width; x++)
-                        for (int y = 0; y < 30; y++)
-                        {
-                            Color c = bmp.GetPixel(x, y);
-                            if (Math.Abs(c.R - 94) < 24 && Math.Abs(c.G - 234) < 24 && Math.Abs(c.B - 212) < 24) highlight++;
-                        }
-                }
+                int highlight = Harness.PixelsNear(Harness.Get<Panel>(form, "footerPanel"), Color.FromArgb(94, 234, 212), 30);
                 Assert.True(highlight > 100, "fingerprint line painted: " + highlight);
                 Assert.NotEmpty(LicenseSecurityManager.GetHardwareFingerprint());
             }

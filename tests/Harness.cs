@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Reflection;
@@ -12,7 +13,7 @@ using Xunit;
 
 namespace LanveVan.Tests
 {
-    /// <summary>Starts stubs/licence_worker.py on the port that App.config names.</summary>
+    /// <summary>Starts stubs/licence_worker.py on the port of WorkerBaseUrl, which App.config names.</summary>
     public sealed class StubWorkerFixture : IDisposable
     {
         private readonly Process worker;
@@ -20,10 +21,11 @@ namespace LanveVan.Tests
         public StubWorkerFixture()
         {
             string script = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "licence_worker.py"));
-            worker = Process.Start(new ProcessStartInfo("python3", "\"" + script + "\" 18777") { UseShellExecute = false });
+            int port = new Uri(LicenseSecurityManager.WorkerBaseUrl).Port;
+            worker = Process.Start(new ProcessStartInfo("python3", "\"" + script + "\" " + port) { UseShellExecute = false });
             for (int i = 0; i < 50; i++)
             {
-                try { new WebClient().DownloadString("http://127.0.0.1:18777/health"); break; }
+                try { new WebClient().DownloadString(LicenseSecurityManager.WorkerBaseUrl + "/health"); break; }
                 catch (WebException) { Thread.Sleep(100); }
             }
         }
@@ -122,6 +124,23 @@ namespace LanveVan.Tests
                 Application.DoEvents();
                 Thread.Sleep(15);
             }
+        }
+
+        /// <summary>Counts the pixels in the top rows of a painted control that lie near a colour.</summary>
+        public static int PixelsNear(Control control, Color target, int rows)
+        {
+            int count = 0;
+            using (var bmp = new Bitmap(control.Width, control.Height))
+            {
+                control.DrawToBitmap(bmp, new Rectangle(0, 0, control.Width, control.Height));
+                for (int x = 0; x < bmp.Width; x++)
+                    for (int y = 0; y < Math.Min(rows, bmp.Height); y++)
+                    {
+                        Color c = bmp.GetPixel(x, y);
+                        if (Math.Abs(c.R - target.R) < 24 && Math.Abs(c.G - target.G) < 24 && Math.Abs(c.B - target.B) < 24) count++;
+                    }
+            }
+            return count;
         }
 
         public static T Show<T>(T form) where T : Form

@@ -17,19 +17,7 @@ namespace LanveVan.Tests
         /// <summary>Counts header pixels near the warning colour that the expired banner is painted in.</summary>
         private static int BannerPixels(ActivationUpgradeForm form)
         {
-            Panel header = Harness.Get<Panel>(form, "headerPanel");
-            int count = 0;
-            using (var bmp = new Bitmap(header.Width, header.Height))
-            {
-                header.DrawToBitmap(bmp, new Rectangle(0, 0, header.Width, header.Height));
-                for (int x = 0; x < bmp.Width; x++)
-                    for (int y = 0; y < bmp.Height; y++)
-                    {
-                        Color c = bmp.GetPixel(x, y);
-                        if (Math.Abs(c.R - 248) < 24 && Math.Abs(c.G - 113) < 24 && Math.Abs(c.B - 113) < 24) count++;
-                    }
-            }
-            return count;
+            return Harness.PixelsNear(Harness.Get<Panel>(form, "headerPanel"), Color.FromArgb(248, 113, 113), int.MaxValue);
         }
 
         [Fact]
@@ -106,7 +94,6 @@ namespace LanveVan.Tests
             string reason;
             Assert.True(LicenseSecurityManager.TryEnterProPreview("", out reason));
             I18n.SetLanguage("zh_TW");
-            LicenseSecurityManager.SaveEncryptedVault();
 
             foreach (string kept in new[] { "file", "hidden", "registry" })
             {
