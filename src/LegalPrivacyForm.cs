@@ -306,9 +306,17 @@ namespace LanveVan
             // BuildUI has created the panel.
             if (scrollPanel == null) return;
             // Layout is suspended while the old cards are removed and the new ones added, so the
-            // panel lays itself out once at ResumeLayout instead of after every change.
+            // panel lays itself out once at ResumeLayout instead of after every change. The removed
+            // cards are disposed, with the fonts their labels were given.
             scrollPanel.SuspendLayout();
+            var oldCards = new Control[scrollPanel.Controls.Count];
+            scrollPanel.Controls.CopyTo(oldCards, 0);
             scrollPanel.Controls.Clear();
+            foreach (Control oldCard in oldCards)
+            {
+                foreach (Control label in oldCard.Controls) label.Font.Dispose();
+                oldCard.Dispose();
+            }
 
             string[,] clauses = GetLocalizedClauses();
             // Cards stack downward from y 16, with 14 pixels between them. For example, cards 120
