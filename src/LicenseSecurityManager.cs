@@ -1080,6 +1080,10 @@ namespace LanveVan
                             message = string.Format(I18n.T("ref_ok_ultra_fmt"), issuedUltraKey);
                             return true;
                         }
+                        // The server has already issued the key, so it is kept and shown with the
+                        // reason the local activation refused it.
+                        message = string.Format(I18n.T("ref_ok_ultra_fmt"), issuedUltraKey) + " " + act;
+                        return false;
                     }
                 }
             }
