@@ -317,24 +317,24 @@ namespace LanveVan
                 
                 // The capsule badge is drawn first and its label centered in the same rectangle so
                 // the text sits inside the shape.
-                RectangleF rectUlt = new RectangleF(132f, 20f, 62f, 26f);
-                using (GraphicsPath pUlt = ImageEnhancer.CreateTrueCapsule(rectUlt))
-                using (SolidBrush bUlt = new SolidBrush(Color.FromArgb(245, 158, 11)))
+                RectangleF rectBadge = new RectangleF(132f, 20f, 62f, 26f);
+                using (GraphicsPath pBadge = ImageEnhancer.CreateTrueCapsule(rectBadge))
+                using (SolidBrush bBadge = new SolidBrush(Color.FromArgb(245, 158, 11)))
                 {
-                    g.FillPath(bUlt, pUlt);
+                    g.FillPath(bBadge, pBadge);
                 }
-                using (Font fUlt = new Font("Segoe UI", 14.5f, FontStyle.Bold, GraphicsUnit.Pixel))
-                using (SolidBrush bUltText = new SolidBrush(Color.FromArgb(15, 23, 42)))
+                using (Font fBadge = new Font("Segoe UI", 14.5f, FontStyle.Bold, GraphicsUnit.Pixel))
+                using (SolidBrush bBadgeText = new SolidBrush(Color.FromArgb(15, 23, 42)))
                 {
-                    StringFormat sfReal = new StringFormat(StringFormatFlags.NoWrap) { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
-                    g.DrawString("Zoom", fUlt, bUltText, rectUlt, sfReal);
+                    StringFormat sfBadge = new StringFormat(StringFormatFlags.NoWrap) { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+                    g.DrawString("Zoom", fBadge, bBadgeText, rectBadge, sfBadge);
                 }
 
                 // Expired state swaps both the title text and its color to the warning color;
                 // otherwise the normal title uses the primary text color.
                 string titleStr = isExpired ? I18n.T("act_expired_banner") : I18n.T("act_header_title");
-                Color titleCol = p.IsDarkTheme ? Color.FromArgb(248, 113, 113) : Color.FromArgb(220, 38, 38);
-                Color headerCol = isExpired ? titleCol : p.PrimaryText;
+                Color warningCol = p.IsDarkTheme ? Color.FromArgb(248, 113, 113) : Color.FromArgb(220, 38, 38);
+                Color headerCol = isExpired ? warningCol : p.PrimaryText;
                 using (Font fTitle = new Font("Microsoft YaHei UI", 17f, FontStyle.Bold, GraphicsUnit.Pixel))
                 using (SolidBrush bTitle = new SolidBrush(headerCol))
                 {
