@@ -345,10 +345,9 @@ namespace LanveVan
         /// </summary>
         private string[,] GetLocalizedClauses()
         {
-            string lang = I18n.CurrentLang;
             // The language code is matched as an exact, case-sensitive string. Any code without
             // its own case, including English, falls through to the default table.
-            switch (lang)
+            switch (I18n.CurrentLang)
             {
                 case "zh_CN":
                     return new string[,]
