@@ -1075,14 +1075,14 @@ namespace LanveVan
                     {
                         issuedUltraKey = m.Groups[1].Value.Trim();
                         string act, actTier;
+                        message = string.Format(I18n.T("ref_ok_ultra_fmt"), issuedUltraKey);
                         if (ActivateLicense(issuedUltraKey, out act, out actTier))
                         {
-                            message = string.Format(I18n.T("ref_ok_ultra_fmt"), issuedUltraKey);
                             return true;
                         }
                         // The server has already issued the key, so it is kept and shown with the
                         // reason the local activation refused it.
-                        message = string.Format(I18n.T("ref_ok_ultra_fmt"), issuedUltraKey) + " " + act;
+                        message += " " + act;
                         return false;
                     }
                 }
